@@ -1,4 +1,39 @@
+using System.Text.Json;
+
 namespace FahrerApp;
+
+/// <summary>
+/// Snake_case names, because plugin lines, dispatches and the adapter's reply all carry the route
+/// in that form.
+/// </summary>
+internal sealed record FreightRoute(
+    [property: System.Text.Json.Serialization.JsonPropertyName("source_city")] string SourceCity,
+    [property: System.Text.Json.Serialization.JsonPropertyName("source_company")] string SourceCompany,
+    [property: System.Text.Json.Serialization.JsonPropertyName("dest_city")] string DestCity,
+    [property: System.Text.Json.Serialization.JsonPropertyName("dest_company")] string DestCompany,
+    [property: System.Text.Json.Serialization.JsonPropertyName("cargo")] string Cargo)
+{
+    /// <summary>The route at the top level of a plugin line (event or heartbeat), or null.</summary>
+    internal static FreightRoute? FromPlugin(JsonElement data)
+    {
+        // Route fields are read from the top level of the event blob; any missing or empty one
+        // drops the whole route.
+        FreightRoute? route = JsonSerializer.Deserialize<FreightRoute>(data);
+        if (route is null || route.SourceCity is not { Length: > 0 }
+            || route.DestCity is not { Length: > 0 } || route.SourceCompany is not { Length: > 0 }
+            || route.DestCompany is not { Length: > 0 } || route.Cargo is not { Length: > 0 })
+        {
+            route = null;
+        }
+        else if (route.Cargo.StartsWith("cargo.", StringComparison.Ordinal))
+        {
+            // An unresolved cargo name reads as "cargo.<raw id>"; only
+            // the raw id is kept.
+            route = route with { Cargo = route.Cargo[6..] };
+        }
+        return route;
+    }
+}
 
 internal sealed record PreparedSlot(
     string Game,

@@ -152,7 +152,7 @@ internal sealed class Connection : IDisposable
             if (document.RootElement.TryGetProperty("error", out var e)) reason = e.GetString() ?? reason;
         }
         catch (JsonException) { }
-        throw new HttpRequestException($"{(int)res.StatusCode} · {reason}", null, res.StatusCode);
+        throw new HttpRequestException($"{(int)res.StatusCode} · {reason}");
     }
 
     public void Dispose() => client.Dispose();
@@ -177,4 +177,23 @@ internal sealed class DispatchNames
     private readonly Dictionary<string, string> cargos = new();
 
     private static readonly Dictionary<string, DispatchNames> catalogs = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// One instance per game, filled once from names/&lt;game&gt;.json beside the exe (cities,
+    /// companies and cargos, each id → display name). An unknown game or a missing file leaves
+    /// all maps empty, so every id shows as it is.
+    /// </summary>
+    internal static DispatchNames For(string game)
+    {
+        if (catalogs.TryGetValue(game, out var names)) return names;
+        names = new DispatchNames();
+        var file = Path.Combine(AppContext.BaseDirectory, "names", (QuickSaveGame.From(game)?.Id ?? "unknown") + ".json");
+        if (File.Exists(file))
+        {
+            var maps = JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, string>>>(File.ReadAllText(file))!;
+            foreach (var (map, target) in new[] { ("cities", names.cities), ("companies", names.companies), ("cargos", names.cargos) })
+                foreach (var pair in maps.GetValueOrDefault(map) ?? []) target[pair.Key] = pair.Value;
+        }
+        return catalogs[game] = names;
+    }
 }

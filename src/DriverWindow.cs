@@ -261,7 +261,7 @@ internal sealed partial class DriverWindow : Form
         var key = (box.Company, box.Driver, id);
         // A draft key is (company, driver, message id). Each draft text carries a Guid that is
         // sent as request_id, so resending unchanged text reuses the same id.
-        var draft = replyDrafts.GetValueOrDefault(key, ("", Guid.NewGuid()));
+        var draft = replyDrafts.GetValueOrDefault(key, (Text: "", Id: Guid.NewGuid()));
         laptop.BeginReply(message, draft.Text, text =>
         {
             // Every edit gets a fresh Guid, so changed text is never sent under the id of an

@@ -218,8 +218,8 @@ namespace FahrerApp
                     break;
                 // 0x0312 is WM_HOTKEY. WParam carries the registered id.
                 case 0x0312:
-                    if (message.WParam == ShowKeyId || message.WParam == MouseKeyId)
-                        Shortcut?.Invoke(message.WParam == MouseKeyId);
+                    if ((int)message.WParam == ShowKeyId || (int)message.WParam == MouseKeyId)
+                        Shortcut?.Invoke((int)message.WParam == MouseKeyId);
                     break;
                 // Client mouse messages are swallowed unless the Windows pointer is in use.
                 // Without raw input, they feed the pointer directly.

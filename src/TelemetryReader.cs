@@ -103,6 +103,30 @@ internal sealed class TelemetryReader
         }
     }
 
+    /// <summary>
+    /// The freshest heartbeat of the last minute, or null; a file caught half-written counts as
+    /// none until the plugin's next write.
+    /// </summary>
+    internal GameSignal? ReadSignal()
+    {
+        if(!Directory.Exists(folder))return null;
+        GameSignal? freshest=null;
+        foreach(string path in Directory.EnumerateFiles(folder,"*.heartbeat.json"))
+        {
+            try
+            {
+                using FileStream input=OpenShared(path);using JsonDocument doc=JsonDocument.Parse(input);var data=doc.RootElement;
+                DateTimeOffset at=data.GetProperty("at").GetDateTimeOffset();
+                if(at<DateTimeOffset.UtcNow.AddSeconds(-60)||freshest!=null&&freshest.At>=at)continue;
+                freshest=new(data.GetProperty("game").GetString()!,at,FreightRoute.FromPlugin(data)!,
+                    data.TryGetProperty("paused",out JsonElement paused)&&paused.ValueKind==JsonValueKind.True);
+            }
+            catch(FileNotFoundException){}
+            catch(Exception ex) when(ex is JsonException or KeyNotFoundException or InvalidOperationException or FormatException){}
+        }
+        return freshest;
+    }
+
     private static FileStream OpenShared(string path)=>new(path,FileMode.Open,FileAccess.Read,
         FileShare.ReadWrite|FileShare.Delete);
     private static string Tagged(string json,bool test)

@@ -117,21 +117,7 @@ internal sealed record Transfer
             return null;
         }
 
-        // Route fields are read from the top level of the event blob; any missing or empty one
-        // drops the whole route.
-        FreightRoute? route = JsonSerializer.Deserialize<FreightRoute>(data);
-        if (route is null || route.SourceCity is not { Length: > 0 }
-            || route.DestCity is not { Length: > 0 } || route.SourceCompany is not { Length: > 0 }
-            || route.DestCompany is not { Length: > 0 } || route.Cargo is not { Length: > 0 })
-        {
-            route = null;
-        }
-        else if (route.Cargo.StartsWith("cargo.", StringComparison.Ordinal))
-        {
-            // An unresolved cargo name reads as "cargo.<raw id>"; only
-            // the raw id is kept.
-            route = route with { Cargo = route.Cargo[6..] };
-        }
+        FreightRoute? route = FreightRoute.FromPlugin(data);
 
         double? distance = null;
         // The ValueKind check comes first because TryGetDouble throws on non-numbers. NaN,

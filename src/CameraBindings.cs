@@ -1,0 +1,7 @@
+namespace FahrerApp;
+
+// SKELETON: replaced by the CameraBindings helper.
+internal static class CameraBindings
+{
+    internal static bool Install(string path) => throw new NotImplementedException();
+}
