@@ -74,5 +74,41 @@ public sealed class DriverWindowSyncTests : IDisposable
         Assert.Equal(["5/7"], LocalState.Load(folder).PendingPreparations.Keys);
     }
 
+    [Fact]
+    public void AnArmedQuickSaveOrderIsWrittenByTheAdapterAndReported()
+    {
+        if (Environment.GetEnvironmentVariable("CALLAREL_PYTHON") == null) Environment.SetEnvironmentVariable("CALLAREL_PYTHON", "python3");
+        var job = Order.Replace("\"id\":7", "\"id\":9").Replace("}", ""","market":"cargo","quicksave_status":"pending","urgency":1,"unit_count":2}""");
+        dispatches = $"[{job}]";
+        var answer = dashboard.Answer;
+        dashboard.Answer = (method, path, body) =>
+            path.StartsWith("api/driver/pending-job?dispatch_id=9&game=ets2", StringComparison.Ordinal)
+                ? (200, $$"""{"job":{{job.Replace("}", ""","dispatch_id":9,"company_id":1,"driver_id":2}""")}}}""")
+            : path == "api/driver/job-injected" ? (200, """{"dispatch_id":9,"quicksave_status":"injected"}""")
+            : answer(method, path, body);
+        var state = LocalState.Load(folder);
+        state.Ets2Home = Path.Combine(folder, "ETS2");
+        state.Save();
+        // The stand-in game session: a process named like the game.
+        var game = Path.Combine(folder, "eurotrucks2");
+        File.Copy("/bin/sleep", game);
+        using var session = System.Diagnostics.Process.Start(game, "60");
+        try
+        {
+            using var window = Window();
+            Ui.Run(() => Ui.Call(window, "Sync"));
+            Ui.Run(() => Ui.Call(window, "Prepare"));
+            var dispatch = Ui.Field<Inbox>(window, "inbox").Dispatches[0];
+            Ui.Until(() => Ui.Call(window, "QuickSaveNote", dispatch) is string note && note.StartsWith("Warte auf QuickSave", StringComparison.Ordinal));
+            var save = Path.Combine(state.Ets2Home, "profiles", "4142", "save", "quicksave", "game.sii");
+            Directory.CreateDirectory(Path.GetDirectoryName(save)!);
+            File.WriteAllText(save, "SiiNunit\n{\ncompany : company.volatile.eurogoodies.dusseldorf {\n}\n}\n");
+            Ui.Until(() => dashboard.Count("api/driver/job-injected") == 1 && Ui.Field<Task>(window, "receiptUpload").IsCompleted, 30);
+            Assert.Contains("kaarfor.duisburg cargo.beverages 1 2", File.ReadAllText(save));
+            Assert.StartsWith("QuickSave bereit", (string)Ui.Call(window, "QuickSaveNote", dispatch)!);
+        }
+        finally { session.Kill(); }
+    }
+
     public void Dispose() => dashboard.Dispose();
 }
