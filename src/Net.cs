@@ -65,34 +65,124 @@ internal sealed record DispatchOffer(int Id, string Game,
     internal FreightRoute Route => new(SourceCity, SourceCompany, DestCity, DestCompany, Cargo);
 }
 
-// SKELETON: replaced by the LocalState helper.
+/// <summary>
+/// Everything the program keeps between runs, stored as one JSON file in the data folder. The
+/// history lists the newest entry first.
+/// </summary>
+[JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
 internal sealed class LocalState
 {
-    internal static string Folder => throw new NotImplementedException();
-    internal static LocalState Load(string folder) => new();
-    internal void Save() { }
-    internal DateTimeOffset PairedAt { get; set; }
-    internal string Address { get; private set; } = "";
-    internal string Token() => "";
-    internal void Pair(string address, string token) { }
-    internal Dictionary<string, long> Offsets { get; } = [];
-    internal bool ObservePlugin(JsonElement line) => false;
-    internal void Confirm(Transfer transfer, TransferReceipt receipt) { }
-    internal List<Transfer> Transfers { get; } = [];
-    internal void Remember(Transfer transfer) { }
-    internal Transfer PendingFuelEntry(Transfer entry) => entry;
-    internal Dictionary<string, long> FuelSaveTimes { get; private set; } = [];
-    internal Dictionary<string, FuelJournal.Observation> FuelObserved { get; private set; } = [];
-    internal List<FuelJournal.Sample> PendingFuel { get; private set; } = [];
-    internal Keys LaptopShortcut { get; set; }
-    internal Keys MouseShortcut { get; set; }
-    internal bool ExclusiveLaptopMouse { get; set; }
-    internal string NotificationSound { get; set; } = "off";
-    internal string AudioOutputId { get; set; } = "";
-    internal string Ets2Home { get; set; } = "";
-    internal string AtsHome { get; set; } = "";
-    internal Dictionary<string, string> ReloadSlots { get; } = [];
-    internal Dictionary<string, string> PendingPreparations { get; } = [];
-    internal Dictionary<string, QuickSaveTicket> QuickSaveTickets { get; } = [];
-    internal string QuickSaveDirectory => "";
+    private const int HistoryLimit = 200;
+    private string folder = Folder;
+
+    internal static string Folder => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CALLAREL", "FahrerApp");
+
+    private static string FileIn(string folder) => Path.Combine(folder, "state.json");
+
+    internal static LocalState Load(string folder)
+    {
+        var path = FileIn(folder);
+        var state = File.Exists(path)
+            ? JsonSerializer.Deserialize<LocalState>(File.ReadAllText(path), JsonSerializerOptions.Web)!
+            : new LocalState();
+        state.folder = folder;
+        return state;
+    }
+
+    internal void Save()
+    {
+        Directory.CreateDirectory(folder);
+        var path = FileIn(folder);
+        File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(this, JsonSerializerOptions.Web));
+        // The rename replaces the file in one step, so a crash leaves the old or the new state.
+        File.Move(path + ".tmp", path, true);
+    }
+
+    [JsonInclude] internal DateTimeOffset PairedAt { get; set; }
+    [JsonInclude] internal string Address { get; private set; } = "";
+
+    /// <summary>The token encrypted for the current Windows user, base64.</summary>
+    [JsonInclude] private string ProtectedToken { get; set; } = "";
+
+    internal string Token() => ProtectedToken.Length == 0 ? "" : System.Text.Encoding.UTF8.GetString(
+        ProtectedData.Unprotect(Convert.FromBase64String(ProtectedToken), null, DataProtectionScope.CurrentUser));
+
+    /// <summary>
+    /// New fuel collections: a FuelJournal.Sync still running for the old pairing sees another
+    /// FuelSaveTimes instance and stops writing.
+    /// </summary>
+    internal void Pair(string address, string token)
+    {
+        Address = address;
+        ProtectedToken = Convert.ToBase64String(ProtectedData.Protect(
+            System.Text.Encoding.UTF8.GetBytes(token), null, DataProtectionScope.CurrentUser));
+        PairedAt = DateTimeOffset.UtcNow;
+        FuelSaveTimes = [];
+        FuelObserved = [];
+        PendingFuel = [];
+    }
+
+    [JsonInclude] internal Dictionary<string, long> Offsets { get; } = [];
+
+    /// <summary>
+    /// Lists a job event made since pairing as pending before it is uploaded; an event already in
+    /// the history is left alone, so reading a line again changes nothing.
+    /// </summary>
+    internal bool ObservePlugin(JsonElement line)
+    {
+        var transfer = Transfer.FromPlugin(line);
+        if (transfer == null || transfer.At < PairedAt || Transfers.Any(t => t.Id == transfer.Id)) return false;
+        Remember(transfer);
+        return true;
+    }
+
+    /// <summary>The dashboard's group id, else its canonical start, ties start and delivery of one tour together.</summary>
+    internal void Confirm(Transfer transfer, TransferReceipt receipt) =>
+        Remember(transfer with
+        {
+            Received = true,
+            Assignment = receipt.Assignment,
+            GroupId = receipt.GroupId ?? receipt.CanonicalStart?.Id,
+        });
+
+    [JsonInclude] internal List<Transfer> Transfers { get; } = [];
+
+    /// <summary>
+    /// Inserted by time rather than at the front, so merges arriving in any order keep the list
+    /// newest first; beyond the limit the oldest entries go.
+    /// </summary>
+    internal void Remember(Transfer transfer)
+    {
+        Transfers.RemoveAll(t => t.Id == transfer.Id);
+        var index = Transfers.FindIndex(t => t.At <= transfer.At);
+        Transfers.Insert(index < 0 ? Transfers.Count : index, transfer);
+        if (Transfers.Count > HistoryLimit) Transfers.RemoveRange(HistoryLimit, Transfers.Count - HistoryLimit);
+    }
+
+    /// <summary>
+    /// The game's tour is in progress when its newest job event is a start whose group has neither
+    /// a delivery nor a cancellation; a refuel then joins that group.
+    /// </summary>
+    internal Transfer PendingFuelEntry(Transfer entry)
+    {
+        var last = Transfers.FirstOrDefault(t => t.Game == entry.Game && t.Kind is "job_started" or "job_delivered");
+        return last is { Kind: "job_started" } && !Transfers.Any(t => t.GroupKey == last.GroupKey &&
+            (t.Kind == "job_delivered" || t.CancelledAt != null)) ? entry with { GroupId = last.GroupKey } : entry;
+    }
+
+    [JsonInclude] internal Dictionary<string, long> FuelSaveTimes { get; private set; } = [];
+    [JsonInclude] internal Dictionary<string, FuelJournal.Observation> FuelObserved { get; private set; } = [];
+    [JsonInclude] internal List<FuelJournal.Sample> PendingFuel { get; private set; } = [];
+    [JsonInclude] internal Keys LaptopShortcut { get; set; }
+    [JsonInclude] internal Keys MouseShortcut { get; set; }
+    [JsonInclude] internal bool ExclusiveLaptopMouse { get; set; }
+    [JsonInclude] internal string NotificationSound { get; set; } = "off";
+    [JsonInclude] internal string AudioOutputId { get; set; } = "";
+    [JsonInclude] internal string Ets2Home { get; set; } = "";
+    [JsonInclude] internal string AtsHome { get; set; } = "";
+    [JsonInclude] internal Dictionary<string, string> ReloadSlots { get; } = [];
+    [JsonInclude] internal Dictionary<string, string> PendingPreparations { get; } = [];
+    [JsonInclude] internal Dictionary<string, QuickSaveTicket> QuickSaveTickets { get; } = [];
+    internal string QuickSaveDirectory => Path.Combine(folder, "quicksave");
 }
