@@ -27,8 +27,7 @@ internal sealed partial class DriverWindow
         if (withHistory)
         {
             nextHistorySync = DateTimeOffset.UtcNow.AddMinutes(2);
-            // Oldest first, so the newest transfer ends up on top of the history.
-            foreach (var transfer in (box.RecentTransfers ?? []).OrderBy(t => t.At)) state.Remember(transfer);
+            foreach (var transfer in box.RecentTransfers ?? []) state.Remember(transfer);
             state.Save();
         }
         // Drafts belong to one company and driver.
