@@ -3,7 +3,7 @@
  *   gcc -shared -fPIC -o libuser32.so user32.c -lX11
  * It exports exactly the functions the program imports. Window handles are X window ids (a Mono
  * Form's Handle is its X window). The foreground window is the one last given to
- * SetForegroundWindow while it is mapped, else the game's window (a window whose _NET_WM_PID names
+ * SetForegroundWindow while it is shown, else the game's window (a window whose _NET_WM_PID names
  * a process called eurotrucks2 or amtrucks), else 0. Hotkeys are X key grabs on the root window;
  * a background thread posts WM_HOTKEY to the registering window through Mono's
  * _SWF_PostMessageAtom client message. There is no raw mouse input, and key names are left to the
@@ -13,7 +13,6 @@
 #include <X11/keysym.h>
 #include <poll.h>
 #include <pthread.h>
-#include <stdint.h>
 #include <stdio.h>
 #include <string.h>
 #include <unistd.h>
@@ -122,25 +121,21 @@ HWND GetForegroundWindow(void)
     if (!open_display()) return 0;
     pthread_mutex_lock(&lock);
     XWindowAttributes a;
-    if (foreground && !(attributes(foreground, &a) && a.map_state != IsUnmapped)) foreground = 0;
+    if (foreground && !(attributes(foreground, &a) && a.map_state == IsViewable)) foreground = 0;
     HWND result = foreground ? foreground : find_game(DefaultRootWindow(dpy), 2);
     pthread_mutex_unlock(&lock);
     return result;
 }
 
+/* Only recorded: Mono never moves the X input focus itself, so setting it here would keep the
+ * keyboard from its windows; under Xvfb the keyboard follows the pointer. */
 int SetForegroundWindow(HWND hwnd)
 {
     if (!open_display()) return 0;
     pthread_mutex_lock(&lock);
     XWindowAttributes a;
     int ok = attributes(hwnd, &a);
-    if (ok) {
-        foreground = hwnd;
-        trap();
-        XRaiseWindow(dpy, hwnd);
-        if (a.map_state == IsViewable) XSetInputFocus(dpy, hwnd, RevertToParent, CurrentTime);
-        untrap();
-    }
+    if (ok) foreground = hwnd;
     pthread_mutex_unlock(&lock);
     return ok;
 }
