@@ -14,7 +14,8 @@ cleanup() { for pid in "${started[@]}"; do kill "$pid" 2>/dev/null || true; done
 trap cleanup EXIT
 trap 'exit 130' INT TERM
 
-dotnet build "$root/src" -nologo -v q -clp:ErrorsOnly
+echo "Baue die Fahrer-App …"
+dotnet build "$root/src" -nologo > "$tmp/build.log" || { cat "$tmp/build.log"; exit 1; }
 gcc -shared -fPIC -o "$exe/libuser32.so" "$root/stubs/user32/user32.c" -lX11
 gcc -o "$tmp/eurotrucks2" "$root/stubs/game/game.c" -lX11
 if [ -d "$root/stubs/adapter" ]; then cp "$root"/stubs/adapter/*.py "$exe/"; fi
