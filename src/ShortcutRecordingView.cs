@@ -56,7 +56,9 @@ public bool PreFilterMessage(ref Message m)
     }
     // Auto-repeat (lParam bit 30), further presses while a chord is pending and lone modifiers are
     // swallowed without changing the chord.
-    if(pending!=Keys.None||((long)m.LParam&0x40000000)!=0||OverlayShortcut.IsModifier(key0))return true;
+    // Mono sets bit 30 on every key-down it makes from X events, so there it cannot tell a repeat.
+    bool repeat=((long)m.LParam&0x40000000)!=0&&Environment.OSVersion.Platform==PlatformID.Win32NT;
+    if(pending!=Keys.None||repeat||OverlayShortcut.IsModifier(key0))return true;
     Keys value=key0|ModifierKeys;
     // ModifierKeys does not report the Windows keys, so a held left or right Windows key is
     // checked separately and rejects the chord.
