@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Reflection;
 using System.Text.Json;
-using System.Windows.Forms;
 using Xunit;
 
 namespace FahrerApp.Tests;
