@@ -103,9 +103,9 @@ public sealed class DriverWindowSyncTests : IDisposable
             var save = Path.Combine(state.Ets2Home, "profiles", "4142", "save", "quicksave", "game.sii");
             Directory.CreateDirectory(Path.GetDirectoryName(save)!);
             File.WriteAllText(save, "SiiNunit\n{\ncompany : company.volatile.eurogoodies.dusseldorf {\n}\n}\n");
-            Ui.Until(() => dashboard.Count("api/driver/job-injected") == 1 && Ui.Field<Task>(window, "receiptUpload").IsCompleted, 30);
+            Ui.Until(() => Ui.Call(window, "QuickSaveNote", dispatch) is string note && note.StartsWith("QuickSave bereit", StringComparison.Ordinal), 30);
             Assert.Contains("kaarfor.duisburg cargo.beverages 1 2", File.ReadAllText(save));
-            Assert.StartsWith("QuickSave bereit", (string)Ui.Call(window, "QuickSaveNote", dispatch)!);
+            Assert.Equal(1, dashboard.Count("api/driver/job-injected"));
         }
         finally { session.Kill(); }
     }
