@@ -38,7 +38,7 @@ public class DispatcherLaptopTests
     }
 
     [Fact]
-    public void ClicksReachTheActionOfTheClickedEntry()
+    public void ClicksReachTheActionOfTheClickedEntry() => Ui.On(() =>
     {
         var reads = new List<int>(); var accepts = new List<int>(); var prepared = new List<int>(); var deleted = new List<(int, int)>();
         using var laptop = new DispatcherLaptop(reads.Add, accepts.Add);
@@ -63,10 +63,10 @@ public class DispatcherLaptopTests
         laptop.UpdateInbox(Sample(), false, false);
         Assert.DoesNotContain(Areas(laptop), s => s.Label is "Löschen" or "Antworten");
         Assert.Equal([32], reads);
-    }
+    });
 
     [Fact]
-    public void DeleteIsOfferedOnlyWhenTheDashboardSupportsIt()
+    public void DeleteIsOfferedOnlyWhenTheDashboardSupportsIt() => Ui.On(() =>
     {
         using var laptop = new DispatcherLaptop(_ => { }, _ => { });
         laptop.Show();
@@ -75,10 +75,10 @@ public class DispatcherLaptopTests
         Click(laptop, "Bitte heute noch nach Berlin.");
         Assert.Contains(Areas(laptop), s => s.Label == "Antworten");
         Assert.DoesNotContain(Areas(laptop), s => s.Label == "Löschen");
-    }
+    });
 
     [Fact]
-    public void ReplySendsTheEditedText()
+    public void ReplySendsTheEditedText() => Ui.On(() =>
     {
         var sent = new List<string>(); string? draft = null;
         using var laptop = new DispatcherLaptop(_ => { }, _ => { });
@@ -104,5 +104,5 @@ public class DispatcherLaptopTests
         Assert.Equal(["Bin gleich da.", "Bin gleich da."], sent);
         Assert.False(laptop.Editing);
         Assert.Equal("Bin gleich da.", draft);
-    }
+    });
 }

@@ -24,7 +24,7 @@ public sealed class DriverWindowSyncTests : IDisposable
     }
 
     [Fact]
-    public void SyncListsTheAcceptedOrdersAndGoesOfflineWithTheServersMessage()
+    public void SyncListsTheAcceptedOrdersAndGoesOfflineWithTheServersMessage() => Ui.On(() =>
     {
         using (var window = Window())
         {
@@ -39,10 +39,10 @@ public sealed class DriverWindowSyncTests : IDisposable
             Assert.False(Ui.Field<bool>(refused, "online"));
             Assert.Equal(error.Message, Ui.Field<string>(refused, "syncProblem"));
         }
-    }
+    });
 
     [Fact]
-    public void ANewUnreadMessageGivesExactlyOneNotice()
+    public void ANewUnreadMessageGivesExactlyOneNotice() => Ui.On(() =>
     {
         var state = LocalState.Load(folder);
         state.NotificationSound = "gong";
@@ -58,10 +58,10 @@ public sealed class DriverWindowSyncTests : IDisposable
         sound.Text = "";
         Ui.Run(() => Ui.Call(window, "Sync"));
         Assert.Equal("", sound.Text);
-    }
+    });
 
     [Fact]
-    public void APendingPreparationIsPostedOnceAndDropped()
+    public void APendingPreparationIsPostedOnceAndDropped() => Ui.On(() =>
     {
         var state = LocalState.Load(folder);
         state.PendingPreparations["1/7"] = """{"game":"ets2","market":"freight"}""";
@@ -72,10 +72,10 @@ public sealed class DriverWindowSyncTests : IDisposable
         Ui.Run(() => Ui.Call(window, "Sync"));
         Assert.Equal(1, dashboard.Count("api/v1/device/dispatches/7/preparation"));
         Assert.Equal(["5/7"], LocalState.Load(folder).PendingPreparations.Keys);
-    }
+    });
 
     [Fact]
-    public void AnArmedQuickSaveOrderIsWrittenByTheAdapterAndReported()
+    public void AnArmedQuickSaveOrderIsWrittenByTheAdapterAndReported() => Ui.On(() =>
     {
         if (Environment.GetEnvironmentVariable("CALLAREL_PYTHON") == null) Environment.SetEnvironmentVariable("CALLAREL_PYTHON", "python3");
         var job = Order.Replace("\"id\":7", "\"id\":9").Replace("}", ""","market":"cargo","quicksave_status":"pending","urgency":1,"unit_count":2}""");
@@ -108,7 +108,7 @@ public sealed class DriverWindowSyncTests : IDisposable
             Assert.Equal(1, dashboard.Count("api/driver/job-injected"));
         }
         finally { session.Kill(); }
-    }
+    });
 
     public void Dispose() => dashboard.Dispose();
 }

@@ -54,9 +54,31 @@ internal sealed class TestDashboard : IDisposable
     public void Dispose() => listener.Close();
 }
 
-/// <summary>Runs the window's own async code on this thread, the way its message loop would.</summary>
+/// <summary>Runs the window's own async code on one thread, the way its message loop would.</summary>
 internal static class Ui
 {
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> work = new();
+
+    static Ui()
+    {
+        var thread = new Thread(() => { foreach (var item in work.GetConsumingEnumerable()) item(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
+    /// <summary>
+    /// Every test with forms runs on the one thread: Mono's Windows Forms hands posted continuations
+    /// to the thread that first used it, which xunit's threads would never pump.
+    /// </summary>
+    internal static void On(Action body)
+    {
+        Exception? failure = null;
+        using var done = new ManualResetEventSlim();
+        work.Add(() => { try { body(); } catch (Exception error) { failure = error; } finally { done.Set(); } });
+        done.Wait();
+        if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
+    }
+
     /// <summary>Starts the work with the window's synchronization context and pumps until it ends.</summary>
     internal static void Run(Func<object?> start, int seconds = 20)
     {
