@@ -42,6 +42,25 @@ internal static class CompatDateTimeOffset
     }
 }
 
+/// <summary>
+/// Mono keeps named mutexes inside one process, so there the one-instance rule also takes an
+/// advisory lock (fcntl, seen by every process) on a file in the temp folder. On Windows the
+/// mutex alone decides.
+/// </summary>
+internal static class InstanceLock
+{
+    private static FileStream? file;
+
+    internal static bool HeldElsewhere()
+    {
+        if (Type.GetType("Mono.Runtime") is null) return false;
+        file = new FileStream(Path.Combine(Path.GetTempPath(), "CALLARELFirmenTool.FahrerApp.lock"),
+            FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+        try { file.Lock(0, 1); return false; }
+        catch (IOException) { return true; }
+    }
+}
+
 /// <summary>What the .NET 6+ generator writes for a Windows Forms program.</summary>
 internal static class ApplicationConfiguration
 {

@@ -15,7 +15,7 @@ internal static class Program
             catch (System.Exception ex) { System.Console.Error.WriteLine(ex.Message); return 1; }
         // A name under Local\ limits the one-instance rule to the current Windows session.
         using var mutex = new System.Threading.Mutex(true, @"Local\CALLARELFirmenTool.FahrerApp", out var created);
-        if (!created) { System.Windows.Forms.MessageBox.Show("Die Fahrer-App läuft bereits."); return 0; }
+        if (!created || InstanceLock.HeldElsewhere()) { System.Windows.Forms.MessageBox.Show("Die Fahrer-App läuft bereits."); return 0; }
         try { System.Windows.Forms.Application.Run(new DriverWindow(null)); return 0; }
         catch (System.Exception ex) { System.Windows.Forms.MessageBox.Show(ex.Message, "Fahrer-App"); return 1; }
     }
