@@ -24,6 +24,37 @@ public sealed class DriverWindowSyncTests : IDisposable
     }
 
     [Fact]
+    public void PairingRefusesBadInputStoresAWorkingTokenAndAnOrderCanBeWatched() => Ui.On(() =>
+    {
+        using var window = new DriverWindow(folder);
+        var (address, token, feedback) = (Ui.Field<TextBox>(window, "address"), Ui.Field<TextBox>(window, "token"), Ui.Field<Label>(window, "feedback"));
+        foreach (var (url, key, message) in new[] { ("ftp://x", "geheim", "Eine HTTPS-Adresse oder eine lokale HTTP-Adresse eingeben."),
+            (dashboard.Url, " ", "Fahrer-Token aus dem Dashboard eingeben."), (dashboard.Url, "falsch", "401 · Token ungültig.") })
+        {
+            (address.Text, token.Text) = (url, key);
+            Ui.Click(window, "pair");
+            Assert.Equal(message, feedback.Text);
+        }
+        Assert.Equal("", LocalState.Load(folder).Address);
+        (address.Text, token.Text) = (dashboard.Url, "geheim");
+        Ui.Click(window, "pair");
+        Assert.Equal((dashboard.Url, "geheim"), (LocalState.Load(folder).Address, LocalState.Load(folder).Token()));
+        Assert.Equal(2, Ui.Field<ComboBox>(window, "jobs").Items.Count);
+        Ui.Click(window, "watch");
+        Assert.Equal(1, dashboard.Count("api/v1/device/dispatches/7/watch"));
+    });
+
+    [Fact]
+    public void LaptopKeysAreSavedOnlyAsTwoDifferentKeys() => Ui.On(() =>
+    {
+        using var window = Window();
+        Assert.Equal("Bitte zwei verschiedene Tasten wählen.", Ui.Call(window, "Save", new OverlayShortcut(Keys.F8), new OverlayShortcut(Keys.F8)));
+        Assert.Null(Ui.Call(window, "Save", new OverlayShortcut(Keys.F8), new OverlayShortcut(Keys.F7)));
+        var state = LocalState.Load(folder);
+        Assert.Equal((Keys.F8, Keys.F7), (state.LaptopShortcut, state.MouseShortcut));
+    });
+
+    [Fact]
     public void SyncListsTheAcceptedOrdersAndGoesOfflineWithTheServersMessage() => Ui.On(() =>
     {
         using (var window = Window())

@@ -87,6 +87,14 @@ internal static class Ui
         Until(() => task.IsCompleted, seconds, task);
     }
 
+    /// <summary>Clicks a button of the window and pumps until the action it started has ended.</summary>
+    internal static void Click(object window, string button)
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(Field<Button>(window, button), [EventArgs.Empty]);
+        Until(() => !Field<bool>(window, "busy"));
+    }
+
     internal static void Until(Func<bool> done, int seconds = 20, Task? task = null)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
