@@ -1,5 +1,3 @@
-using System.Linq;
-
 namespace FahrerApp;
 
 /// <summary>The dashboard round trip behind the 5-second timer, Aktualisieren and every action.</summary>
