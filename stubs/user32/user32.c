@@ -70,18 +70,23 @@ static unsigned long cardinal(HWND w, const char *name)
     return value;
 }
 
+/* The window's parent, or 0 when the window is gone or its parent is the root. */
+static Window parent_of(Window w)
+{
+    Window root, parent, *children = NULL; unsigned n;
+    trap();
+    Status ok = XQueryTree(dpy, w, &root, &parent, &children, &n);
+    if (untrap() || !ok) return 0;
+    if (children) XFree(children);
+    return parent == root ? 0 : parent;
+}
+
 /* The nearest _NET_WM_PID up the tree, as a window manager may frame the client window. */
 static unsigned long window_pid(HWND w)
 {
-    while (w) {
+    for (; w; w = parent_of(w)) {
         unsigned long pid = cardinal(w, "_NET_WM_PID");
         if (pid) return pid;
-        Window root, parent, *children = NULL; unsigned n;
-        trap();
-        Status ok = XQueryTree(dpy, w, &root, &parent, &children, &n);
-        if (untrap() || !ok) return 0;
-        if (children) XFree(children);
-        w = parent == root ? 0 : parent;
     }
     return 0;
 }
@@ -183,15 +188,7 @@ int IsChild(HWND parent, HWND child)
     if (!open_display()) return 0;
     pthread_mutex_lock(&lock);
     int found = 0;
-    for (Window w = child, root, up, *children; w && !found;) {
-        unsigned n;
-        trap();
-        Status ok = XQueryTree(dpy, w, &root, &up, &children, &n);
-        if (untrap() || !ok) break;
-        if (children) XFree(children);
-        found = up == parent;
-        w = up == root ? 0 : up;
-    }
+    for (Window w = parent_of(child); w && !found; w = parent_of(w)) found = w == parent;
     pthread_mutex_unlock(&lock);
     return found;
 }
