@@ -67,8 +67,8 @@ internal sealed class TelemetryReader
         {
             string body;try{using FileStream input=OpenShared(path);if(input.Length>65536)continue;using StreamReader reader=new(input,System.Text.Encoding.UTF8);body=await reader.ReadToEndAsync(ct);}
             catch(FileNotFoundException){continue;}
-            using JsonDocument doc=JsonDocument.Parse(body);var data=doc.RootElement;DateTimeOffset at=data.GetProperty("at").GetDateTimeOffset();
-            // Pulse vor dem Pairing oder älter als eine Minute werden übersprungen.
+            using JsonDocument? doc=ParsePlugin(body);if(doc==null)continue;var data=doc.RootElement;DateTimeOffset at=data.GetProperty("at").GetDateTimeOffset();
+            // Pulse vor dem Pairing oder älter als eine Minute werden übersprungen, ebenso eine halb geschriebene Datei.
             if(at<state.PairedAt||at<DateTimeOffset.UtcNow.AddSeconds(-60))continue;string id=data.GetProperty("event_id").GetString()!;
             // A heartbeat whose event id is unchanged is not posted again.
             if(lastPulse.GetValueOrDefault(path)==id)continue;
@@ -81,15 +81,16 @@ internal sealed class TelemetryReader
             foreach(var chunk in await ReadBatch(file,state.Offsets.GetValueOrDefault(name),ct))
             {
                 long end=chunk.End;string line=chunk.Line;
-                using JsonDocument doc=JsonDocument.Parse(line);
-                var data=doc.RootElement;DateTimeOffset at=data.GetProperty("at").GetDateTimeOffset();
-                // Lines from before pairing are not sent, but their offset still advances.
+                using JsonDocument? doc=ParsePlugin(line);
+                var data=doc?.RootElement;DateTimeOffset? at=data?.GetProperty("at").GetDateTimeOffset();
+                // Lines from before pairing and malformed lines are not sent, but their offset still
+                // advances, so they can't hold back the lines after them.
                 if(at>=state.PairedAt)
                 {
                     var receipt=await api.PostForReceipt("events",Tagged(line,test),ct);
                     if(!test)
                     {
-                        Transfer? transfer=Transfer.FromPlugin(doc.RootElement);
+                        Transfer? transfer=Transfer.FromPlugin(doc!.RootElement);
                         if(transfer!=null)state.Confirm(transfer,receipt);
                     }
                     sent++;
@@ -125,6 +126,16 @@ internal sealed class TelemetryReader
             catch(Exception ex) when(ex is JsonException or KeyNotFoundException or InvalidOperationException or FormatException){}
         }
         return freshest;
+    }
+
+    /// <summary>
+    /// The plugin's JSON with a valid "at", or null when it is malformed or caught half-written.
+    /// </summary>
+    private static JsonDocument? ParsePlugin(string json)
+    {
+        JsonDocument? doc=null;
+        try{doc=JsonDocument.Parse(json);doc.RootElement.GetProperty("at").GetDateTimeOffset();return doc;}
+        catch(Exception ex) when(ex is JsonException or KeyNotFoundException or InvalidOperationException or FormatException){doc?.Dispose();return null;}
     }
 
     private static FileStream OpenShared(string path)=>new(path,FileMode.Open,FileAccess.Read,

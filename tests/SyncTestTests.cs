@@ -12,9 +12,11 @@ public class SyncTestTests
         var at = DateTimeOffset.UtcNow.ToString("O");
         File.WriteAllText(Path.Combine(folder, "ets2.heartbeat.json"),
             $$"""{"event_id":"hb","type":"heartbeat","game":"ets2","at":"{{at}}","paused":false}""");
+        // A heartbeat caught half-written and an empty event line are skipped, not fatal.
+        File.WriteAllText(Path.Combine(folder, "ats.heartbeat.json"), """{"event_id":"hb2","type":"hea""");
         string Line(string type) => $$"""{"event_id":"{{Guid.NewGuid()}}","type":"{{type}}","game":"ets2","at":"{{at}}","source_city":"dusseldorf","source_company":"eurogoodies","dest_city":"duisburg","dest_company":"kaarfor","cargo":"beverages"}""" + "\n";
         var events = Path.Combine(folder, "ets2.ndjson");
-        File.WriteAllText(events, Line("job_started") + Line("job_delivered"));
+        File.WriteAllText(events, Line("job_started") + "\n" + Line("job_delivered"));
 
         using var dashboard = new TestDashboard { Answer = (_, _, _) => (200, """{"received":true,"assignment":{"dispatch_id":null}}""") };
         var url = dashboard.Url;
@@ -36,6 +38,6 @@ public class SyncTestTests
         Assert.Equal(["heartbeat", "job_started", "job_delivered"], posted.Select(p => p.Body.GetProperty("type").GetString()));
         Assert.All(posted, p => Assert.Equal(("api/v1/device/events", true), (p.Path, p.Body.GetProperty("test").GetBoolean())));
         // The offset moves past each line as it is confirmed, ending at the file's end.
-        Assert.Equal((2, new FileInfo(events).Length), (persisted, state.Offsets["ets2.ndjson"]));
+        Assert.Equal((3, new FileInfo(events).Length), (persisted, state.Offsets["ets2.ndjson"]));
     }
 }
