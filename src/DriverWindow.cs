@@ -1264,7 +1264,7 @@ internal sealed partial class DriverWindow : Form
             lines.Add("Tankkosten gesamt: " + (totalFuel is { } fuelTotal ? $"{fuelTotal:N0} {currency}" : "Tankbetrag fehlt"));
             // Net income is income minus total fuel, for example 5,000 − 800 = 4,200.
             lines.Add("Nach Tankkosten: " + (end?.Income is { } earned && totalFuel is { } cost
-                ? $"{(decimal)earned - cost:N0} {currency}"
+                ? $"{earned - cost:N0} {currency}"
                 : end?.Income != null ? "Tankbetrag fehlt"
                 : end != null ? "Spielerlös fehlt" : income));
             if (end?.DistanceKm is { } distance) lines.Add($"Gefahren: {distance:N1} km");

@@ -53,7 +53,7 @@ namespace FahrerApp
 
         internal event Action<bool>? Shortcut;
         internal bool CameraPluginConnected => cameraLock is not null;
-        internal bool AcceptsInput => (nuint)pointerGame > 0;
+        internal bool AcceptsInput => pointerGame != 0;
         internal bool UsesWindowsPointer => AcceptsInput && (exclusivePointer || keyboardMode);
         protected GameOverlayWindow()
         {
@@ -83,7 +83,7 @@ namespace FahrerApp
             bool focused = game == 0 && old != 0 && GetForegroundWindow() == Handle;
             pointerGame = game;
             // Exclusive mode only counts when a game window is given.
-            exclusivePointer = (nuint)game > 0 && exclusive;
+            exclusivePointer = game != 0 && exclusive;
             // The lock is dropped on every retarget, so it is only ever held for the current
             // game's process.
             ReleaseCameraLock();
@@ -189,7 +189,7 @@ namespace FahrerApp
             if (chord.HasFlag(Keys.Control)) mods |= 0x0002;
             if (chord.HasFlag(Keys.Shift)) mods |= 0x0004;
             if (chord.HasFlag(Keys.Alt)) mods |= 0x0001;
-            return RegisterHotKey(Handle, id, mods, (uint)chord & 0xFFFF);
+            return RegisterHotKey(Handle, id, mods, (uint)(chord & Keys.KeyCode));
         }
         internal void UnbindKeys()
         { if (!IsHandleCreated) return; UnregisterHotKey(Handle, ShowKeyId); UnregisterHotKey(Handle, MouseKeyId); }

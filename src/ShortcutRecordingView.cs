@@ -43,12 +43,12 @@ public bool PreFilterMessage(ref Message m)
     bool key=m.Msg is 0x100 or 0x101 or 0x104 or 0x105;
     // Only keys sent to this view or its children are swallowed; all other messages pass through.
     if(!key||!ContainsFocus||m.HWnd!=Handle&&!IsChild(Handle,m.HWnd))return false;
-    Keys key0=(Keys)((int)m.WParam&0xffff);
+    Keys virtualKey=(Keys)(int)m.WParam&Keys.KeyCode;
     bool release=m.Msg is 0x101 or 0x105;
     if(release)
     {
         // A chord is committed when its main key is released, not when it is pressed.
-        if(pending!=Keys.None&&((int)pending&0xffff)==(int)key0)
+        if(pending!=Keys.None&&(pending&Keys.KeyCode)==virtualKey)
         {
             Keys chord=pending;pending=Keys.None;finish(IsCancelKey(chord)?null:new OverlayShortcut(chord));
         }
@@ -58,11 +58,11 @@ public bool PreFilterMessage(ref Message m)
     // swallowed without changing the chord.
     // Mono sets bit 30 on every key-down it makes from X events, so there it cannot tell a repeat.
     bool repeat=((long)m.LParam&0x40000000)!=0&&Environment.OSVersion.Platform==PlatformID.Win32NT;
-    if(pending!=Keys.None||repeat||OverlayShortcut.IsModifier(key0))return true;
-    Keys value=key0|ModifierKeys;
+    if(pending!=Keys.None||repeat||OverlayShortcut.IsModifier(virtualKey))return true;
+    Keys value=virtualKey|ModifierKeys;
     // ModifierKeys does not report the Windows keys, so a held left or right Windows key is
     // checked separately and rejects the chord.
-    if(GetKeyState(0x5b)<0||GetKeyState(0x5c)<0||!OverlayShortcut.CanAssign(value))
+    if(GetKeyState((int)Keys.LWin)<0||GetKeyState((int)Keys.RWin)<0||!OverlayShortcut.CanAssign(value))
     {
         Input.Text="Diese Taste ist reserviert. Bitte eine andere drücken.";
         return true;
