@@ -1477,15 +1477,15 @@ internal sealed partial class DriverWindow : Form
             Label cell;
             if (key != null && column == 1)
             {
-                var lin = new LinkLabel
+                var link = new LinkLabel
                 {
                     AutoSize = true, Dock = DockStyle.Top, UseMnemonic = false,
                     LinkColor = Accent, ActiveLinkColor = Ink, TabStop = true,
                     AccessibleName = kind + ", " + time + ", Details",
                     AccessibleDescription = "Details ein- oder ausblenden"
                 };
-                lin.LinkClicked += (_, _) => ToggleTransfer(key);
-                cell = lin;
+                link.LinkClicked += (_, _) => ToggleTransfer(key);
+                cell = link;
             }
             else
             {

@@ -65,8 +65,8 @@ internal static class FuelJournal
             else if (line.StartsWith("total_fuel_price:", StringComparison.Ordinal)) paid = Counter(line);
             if (litres is not null && paid is not null) break;
         }
-        return litres is { } gallons && paid is { } price
-            ? new Totals(gallons, price)
+        return litres is { } totalLitres && paid is { } totalPaid
+            ? new Totals(totalLitres, totalPaid)
             : throw new InvalidDataException("Im Spielstand fehlen gültige Tankzähler.");
     }
 

@@ -160,10 +160,10 @@ namespace FahrerApp
         private void ApplyInputMode()
         {
             // -20 is GWL_EXSTYLE.
-            int s = GetWindowLongW(Handle, -20);
-            s = UsesWindowsPointer ? s & ~NoActivate : s | NoActivate;
-            s = AcceptsInput ? s & ~Transparent : s | Transparent;
-            SetWindowLongW(Handle, -20, s);
+            int style = GetWindowLongW(Handle, -20);
+            style = UsesWindowsPointer ? style & ~NoActivate : style | NoActivate;
+            style = AcceptsInput ? style & ~Transparent : style | Transparent;
+            SetWindowLongW(Handle, -20, style);
             // 0x37 is NOSIZE|NOMOVE|NOZORDER|NOACTIVATE|FRAMECHANGED. FRAMECHANGED makes the new
             // extended style take effect.
             SetWindowPos(Handle, 0, 0, 0, 0, 0, 0x37);

@@ -30,9 +30,9 @@ internal static class Program
             if (!new System.Uri(raw).IsLoopback) return 2;
             using var connection = new Connection(raw, System.Environment.GetEnvironmentVariable("CALLAREL_TEST_TOKEN") ?? "");
             var state = new LocalState { PairedAt = System.DateTimeOffset.MinValue };
-            var client = new TelemetryReader(System.IO.Path.GetFullPath(path), state);
+            var reader = new TelemetryReader(System.IO.Path.GetFullPath(path), state);
             // Main is synchronous, so the upload is awaited by blocking.
-            client.Send(connection, () => { }, System.Threading.CancellationToken.None, true).GetAwaiter().GetResult();
+            reader.Send(connection, () => { }, System.Threading.CancellationToken.None, true).GetAwaiter().GetResult();
             return 0;
         }
         catch (System.Exception ex) { System.Console.Error.WriteLine(ex.Message); return 1; }
