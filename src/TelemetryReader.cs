@@ -49,9 +49,8 @@ internal sealed class TelemetryReader
         foreach(string file in EventFiles())
         {
             string name=Path.GetFileName(file);long offset=Math.Max(state.Offsets.GetValueOrDefault(name),inspected.GetValueOrDefault(name));
-            foreach(var chunk in await ReadBatch(file,offset,ct))
+            foreach(var (end,line) in await ReadBatch(file,offset,ct))
             {
-                long end=chunk.End;string line=chunk.Line;
                 try{using JsonDocument doc=JsonDocument.Parse(line);changed|=state.ObservePlugin(doc.RootElement);}
                 catch(Exception ex) when(ex is JsonException or KeyNotFoundException or InvalidOperationException or FormatException){}
                 inspected[name]=end;
@@ -78,9 +77,8 @@ internal sealed class TelemetryReader
         foreach(string file in EventFiles())
         {
             string name=Path.GetFileName(file);
-            foreach(var chunk in await ReadBatch(file,state.Offsets.GetValueOrDefault(name),ct))
+            foreach(var (end,line) in await ReadBatch(file,state.Offsets.GetValueOrDefault(name),ct))
             {
-                long end=chunk.End;string line=chunk.Line;
                 using JsonDocument? doc=ParsePlugin(line);
                 var data=doc?.RootElement;DateTimeOffset? at=data?.GetProperty("at").GetDateTimeOffset();
                 // Lines from before pairing and malformed lines are not sent, but their offset still
