@@ -237,9 +237,9 @@ internal sealed class DispatcherLaptop : GameOverlayWindow
         base.OnPaint(e);
         var g = e.Graphics;
         spots.Clear();
-        var s = ScreenArea;
-        clip = s;
-        Fill(g, s, Canvas);
+        var screen = ScreenArea;
+        clip = screen;
+        Fill(g, screen, Canvas);
         var header = Header;
         Fill(g, header, Surface);
         Write(g, "Dispatcher-Laptop", bold, Rectangle.Inflate(header, -Pad, 0), Ink, OneLine);
@@ -248,7 +248,7 @@ internal sealed class DispatcherLaptop : GameOverlayWindow
         Write(g, state, Font, Rectangle.Inflate(header, -Pad, 0), color, OneLine | TextFormatFlags.Right);
 
         int unread = inbox?.Messages?.Count(m => m.Unread) ?? 0;
-        int x = s.X + Pad;
+        int x = screen.X + Pad;
         foreach (var (target, title) in new[] {
             (Page.Orders, $"Angenommen ({inbox?.Dispatches?.Length ?? 0})"),
             (Page.Messages, unread > 0 ? $"Nachrichten · {unread} neu" : "Nachrichten"),
@@ -261,16 +261,16 @@ internal sealed class DispatcherLaptop : GameOverlayWindow
             spots.Add(new(tab, title, () => Go(target)));
             x = tab.Right + 4;
         }
-        Fill(g, new Rectangle(s.X, header.Bottom + Row + 8, s.Width, 1), Line);
+        Fill(g, new Rectangle(screen.X, header.Bottom + Row + 8, screen.Width, 1), Line);
 
         var footer = new List<(string, Color)>();
         if (actionError is not null) footer.Add((actionError, Error));
         if (inputHint is not null) footer.Add((inputHint, Warning));
         footer.Add(($"Laptop: {showKey} · Mausmodus: {mouseKey} ({(mouseMode ? "an" : "aus")})", Muted));
-        int line = Font.Height + 4, bottom = s.Bottom - 6 - footer.Count * line;
+        int line = Font.Height + 4, bottom = screen.Bottom - 6 - footer.Count * line;
         foreach (var (text, tone) in footer)
         {
-            Write(g, text, Font, new Rectangle(s.X + Pad, bottom, s.Width - 2 * Pad, line), tone, OneLine);
+            Write(g, text, Font, new Rectangle(screen.X + Pad, bottom, screen.Width - 2 * Pad, line), tone, OneLine);
             bottom += line;
         }
         var content = Content;
