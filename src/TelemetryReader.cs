@@ -52,7 +52,7 @@ internal sealed class TelemetryReader
             foreach(var (end,line) in await ReadBatch(file,offset,ct))
             {
                 try{using JsonDocument doc=JsonDocument.Parse(line);changed|=state.ObservePlugin(doc.RootElement);}
-                catch(Exception ex) when(ex is JsonException or KeyNotFoundException or InvalidOperationException or FormatException){}
+                catch(Exception ex) when(Malformed(ex)){}
                 inspected[name]=end;
             }
         }
@@ -121,7 +121,7 @@ internal sealed class TelemetryReader
                     data.TryGetProperty("paused",out JsonElement paused)&&paused.ValueKind==JsonValueKind.True);
             }
             catch(FileNotFoundException){}
-            catch(Exception ex) when(ex is JsonException or KeyNotFoundException or InvalidOperationException or FormatException){}
+            catch(Exception ex) when(Malformed(ex)){}
         }
         return freshest;
     }
@@ -133,8 +133,11 @@ internal sealed class TelemetryReader
     {
         JsonDocument? doc=null;
         try{doc=JsonDocument.Parse(json);doc.RootElement.GetProperty("at").GetDateTimeOffset();return doc;}
-        catch(Exception ex) when(ex is JsonException or KeyNotFoundException or InvalidOperationException or FormatException){doc?.Dispose();return null;}
+        catch(Exception ex) when(Malformed(ex)){doc?.Dispose();return null;}
     }
+
+    /// <summary>What reading a plugin line or heartbeat throws when it is malformed or half-written.</summary>
+    private static bool Malformed(Exception ex)=>ex is JsonException or KeyNotFoundException or InvalidOperationException or FormatException;
 
     private static FileStream OpenShared(string path)=>new(path,FileMode.Open,FileAccess.Read,
         FileShare.ReadWrite|FileShare.Delete);
